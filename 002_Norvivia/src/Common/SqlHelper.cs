@@ -362,6 +362,7 @@ namespace Norvivia.Common
         /// </summary>
         public bool MoveToNextResult()
         {
+            _fieldNames = null;
             return _reader.NextResult();
         }
 
@@ -548,8 +549,8 @@ namespace Norvivia.Common
         /// </summary>
         void BuildColumnsNamesDictionary()
         {
-            // The column map is built once from the first result set and is never rebuilt after
-            // MoveToNextResult.
+            // The column map is built on first use for the current result set; MoveToNextResult
+            // drops it so the next set gets its own.
             _fieldNames = new Dictionary<string, int>(_reader.FieldCount);
             for (var i = 0; i < _reader.FieldCount; i++)
                 _fieldNames.Add(_reader.GetName(i), i);
