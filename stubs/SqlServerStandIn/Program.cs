@@ -50,7 +50,7 @@ class Session(TcpClient client, string postgres)
                     {
                         case 0x12: PreLogin(w); break;
                         case 0x10: Login(w); break;
-                        case 0x01: Execute(w, Batch(Encoding.Unicode.GetString(data, SkipHeaders(data), data.Length - SkipHeaders(data)), null), Done); break;
+                        case 0x01: Execute(w, Batch(Encoding.Unicode.GetString(data[SkipHeaders(data)..]), null), Done); break;
                         case 0x03: Rpc(w, data); break;
                         case 0x06: WriteDone(w, Done, 0x20, 0); break; // attention: nothing runs asynchronously
                         default: throw new NotSupportedException($"TDS message type 0x{type:X2}");
@@ -262,29 +262,16 @@ class Session(TcpClient client, string postgres)
         w.Write((ushort)reader.FieldCount);
         for (var i = 0; i < reader.FieldCount; i++)
         {
-            var type = reader.GetFieldType(i);
             w.Write(0); // user type
             w.Write((ushort)0x0001); // nullable
-            if (type == typeof(decimal) && reader.GetDataTypeName(i) != "money")
-            {
-                scales[i] = (byte)(schema[i].NumericScale ?? 10);
-                w.Write(new byte[] { types[i] = 0x6A, 17, 38, scales[i] });
-            }
-            else if (Type.GetTypeCode(type) switch
-            {
-                TypeCode.Int16 => 2, TypeCode.Int32 => 4, TypeCode.Int64 => 8, TypeCode.Boolean => 1, TypeCode.Single => 4,
-                TypeCode.Double => 8, TypeCode.Decimal => 8, TypeCode.DateTime => 8, _ => type == typeof(Guid) ? 16 : 0
-            } is var size and > 0)
-                w.Write(new byte[] { types[i] = Type.GetTypeCode(type) switch
-                {
-                    TypeCode.Boolean => 0x68, TypeCode.Single or TypeCode.Double => 0x6D, TypeCode.Decimal => 0x6E,
-                    TypeCode.DateTime => 0x6F, TypeCode.Object => 0x24, _ => 0x26
-                }, (byte)size });
+            var (type, size) = TdsType(reader.GetFieldType(i), reader.GetDataTypeName(i));
+            types[i] = type;
+            if (type == 0x6A)
+                w.Write(new[] { type, size, (byte)38, scales[i] = (byte)(schema[i].NumericScale ?? 10) });
+            else if (type == 0xE7)
+                w.Write([type, 0xFF, 0xFF, .. Collation]);
             else
-            {
-                w.Write(new byte[] { types[i] = 0xE7, 0xFF, 0xFF });
-                w.Write(Collation);
-            }
+                w.Write(new[] { type, size });
             w.Write(BVarChar(reader.GetName(i)));
         }
         long rows = 0;
@@ -296,6 +283,19 @@ class Session(TcpClient client, string postgres)
         }
         WriteDone(w, doneToken, 0x11, rows); // more results may follow; the row count is valid
     }
+
+    static (byte Type, byte Size) TdsType(Type type, string postgresType) => Type.GetTypeCode(type) switch
+    {
+        TypeCode.Int16 => (0x26, 2),
+        TypeCode.Int32 => (0x26, 4),
+        TypeCode.Int64 => (0x26, 8),
+        TypeCode.Boolean => (0x68, 1),
+        TypeCode.Single => (0x6D, 4),
+        TypeCode.Double => (0x6D, 8),
+        TypeCode.Decimal => postgresType == "money" ? ((byte)0x6E, (byte)8) : ((byte)0x6A, (byte)17),
+        TypeCode.DateTime => (0x6F, 8),
+        _ => type == typeof(Guid) ? ((byte)0x24, (byte)16) : ((byte)0xE7, (byte)0)
+    };
 
     static void WriteValue(BinaryWriter w, byte type, byte scale, object value)
     {

@@ -88,7 +88,7 @@ namespace Norvivia.Tests
         [Fact]
         public void ReturnsTheStoredProcedureReturnValue()
         {
-            using (var sql = new SqlHelper("sample_Add", withStartEndCommands: false))
+            using (var sql = new SqlHelper("sample_Add", false, Config.GetConnectString("C4PPConnectionString")))
             {
                 sql.AddParam("A", 2);
                 sql.AddParam("B", 40);
