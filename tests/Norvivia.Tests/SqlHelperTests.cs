@@ -1,6 +1,5 @@
 using System;
 using System.Data.SqlClient;
-using System.Linq;
 using System.Security.Principal;
 using System.Threading;
 using Norvivia.Common;
