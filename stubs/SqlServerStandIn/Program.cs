@@ -2,8 +2,8 @@
 // TDS 7.4 that System.Data.SqlClient uses (pre-login without encryption, login, SQL batches and
 // RPC calls) and hands the work on to PostgreSQL through Npgsql, one PostgreSQL connection for
 // each client connection. "exec NAME @a = @p1" calls the PostgreSQL function NAME(a => value of
-// @p1); other statements go to PostgreSQL as they are. Port and PostgreSQL connection string come
-// from settings.json; it listens on 127.0.0.1 only.
+// @p1); other statements go to PostgreSQL as they are, with their @names as parameters. Port and
+// PostgreSQL connection string come from settings.json; it listens on 127.0.0.1 only.
 using System.Net;
 using System.Net.Sockets;
 using System.Numerics;
@@ -33,6 +33,7 @@ class Session(TcpClient client, string postgres)
     static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 }; // SQL_Latin1_General_CP1_CI_AS
     static readonly Regex Exec = new(@"^exec\s+([\w.]+)\s*(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
     static readonly Regex Arg = new(@"@(\w+)\s*=\s*@(\w+)");
+    static readonly Regex Named = new(@"@(\w+)");
     readonly NetworkStream _net = client.GetStream();
     NpgsqlConnection _pg;
 
@@ -170,7 +171,10 @@ class Session(TcpClient client, string postgres)
             parameters.Add((parameterName, ReadValue(r)));
         }
         if (name == "sp_executesql")
-            Execute(w, Batch((string)parameters[0].Value, parameters.Skip(2).ToDictionary(p => p.Name, p => p.Value, StringComparer.OrdinalIgnoreCase)), DoneProc);
+        {
+            var values = parameters.Skip(2).ToDictionary(p => p.Name, p => p.Value, StringComparer.OrdinalIgnoreCase);
+            Execute(w, Batch((string)parameters[0].Value, values), DoneProc, values);
+        }
         else
             Execute(w, [(name, parameters)], DoneProc);
     }
@@ -186,9 +190,10 @@ class Session(TcpClient client, string postgres)
 
     /// <summary>
     /// Runs the statements in order and stops at the first error. A function that returns rows
-    /// gives a result set, one that returns an integer gives the return status.
+    /// gives a result set, one that returns an integer gives the return status. Any other statement
+    /// gets the values of the @names it holds.
     /// </summary>
-    void Execute(BinaryWriter w, List<(string Sql, List<(string Name, object Value)> Args)> statements, byte doneToken)
+    void Execute(BinaryWriter w, List<(string Sql, List<(string Name, object Value)> Args)> statements, byte doneToken, Dictionary<string, object> values = null)
     {
         int? returnStatus = null;
         try
@@ -203,6 +208,9 @@ class Session(TcpClient client, string postgres)
                     foreach (var a in args) command.Parameters.Add(new NpgsqlParameter { Value = a.Value });
                     kind = FunctionKind(sql);
                 }
+                else if (values != null)
+                    foreach (var named in Named.Matches(sql).Select(m => m.Groups[1].Value).Distinct().Where(values.ContainsKey))
+                        command.Parameters.Add(new NpgsqlParameter(named, values[named]));
                 using var reader = command.ExecuteReader();
                 if (kind == "integer" && reader.Read()) returnStatus = reader.IsDBNull(0) ? 0 : reader.GetInt32(0);
                 else if (kind != "void" && reader.FieldCount > 0) WriteResult(w, reader, doneToken == DoneProc ? DoneInProc : Done);

@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Data.SqlClient;
 using System.Security.Principal;
 using System.Threading;
@@ -67,11 +68,48 @@ namespace Norvivia.Tests
         }
 
         [Fact]
+        public void ReusedHelperRunsTheCommandOnceAndReadsTheNewFields()
+        {
+            var text = Guid.NewGuid().ToString();
+            using (var sql = new SqlHelper("note_Add"))
+            {
+                sql.AddParam("Text", text);
+                sql.ExecuteNonQuery();
+                sql.AddParam("Text", text);
+                sql.ExecuteNonQuery();
+
+                sql.CommandText = "note_Get";
+                sql.AddParam("Text", text);
+                using (sql.GetDataReader())
+                    Assert.Equal(new[] { text, text }, sql.FillMultiple(r => sql.GetString("Text")));
+
+                sql.ClearParameters();
+                sql.CommandText = "sample_Rows";
+                sql.AddParam("Count", 1);
+                Assert.True(sql.ExecuteReader());
+                Assert.True(sql.Read());
+                Assert.Equal(1, sql.GetInt32("N"));
+            }
+        }
+
+        [Fact]
+        public void TextCommandKeepsItsParametersBetweenTheStartAndEndCommands()
+        {
+            using (var sql = new SqlHelper("SELECT @Name"))
+            {
+                sql.CommandType = CommandType.Text;
+                sql.AddParam("Name", "Ada");
+                Assert.True(sql.ExecuteReader());
+                Assert.Equal(new[] { "Ada" }, sql.FillMultiple(r => r.GetString(0)));
+            }
+        }
+
+        [Fact]
         public void ModifiesAndSelectsAnObjectWithNestedFieldsAndMoney()
         {
             Order saved;
             using (var sql = new SqlHelper())
-                saved = (Order)sql.ModifyObject(new Order { Total = 12.5m, Customer = new Customer { Name = "Ada" } });
+                saved = (Order)sql.ModifyObject(new Order { Total = 123456789012345.67m, Customer = new Customer { Name = "Ada" } });
             Assert.True(saved.Id > 0);
 
             using (var sql = new SqlHelper())
@@ -79,7 +117,7 @@ namespace Norvivia.Tests
                 sql.AddParam("Order_Id", saved.Id);
                 var loaded = (Order)sql.SelectObject(new Order());
                 Assert.Equal(saved.Id, loaded.Id);
-                Assert.Equal(12.5m, loaded.Total);
+                Assert.Equal(123456789012345.67m, loaded.Total);
                 Assert.Equal("Ada", loaded.Customer.Name);
             }
         }
@@ -92,6 +130,13 @@ namespace Norvivia.Tests
                 sql.AddParam("A", 2);
                 sql.AddParam("B", 40);
                 Assert.Equal(42, sql.ExecuteWithReturnValue());
+            }
+
+            using (var sql = new SqlHelper("sample_Add"))
+            {
+                sql.AddParam("A", 1);
+                sql.AddParam("B", 2);
+                Assert.Equal(3, sql.ExecuteWithReturnValue());
             }
         }
 
@@ -139,7 +184,7 @@ namespace Norvivia.Tests
             public int Id { get; set; }
 
             [DbField("Total", true)]
-            public decimal Total { get; set; }
+            public decimal? Total { get; set; }
 
             [DbField("Customer", false)]
             [DbReadInside(true)]

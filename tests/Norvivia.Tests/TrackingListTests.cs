@@ -56,6 +56,10 @@ namespace Norvivia.Tests
             var list = new TrackingList<int>(new[] { 1 }, true);
             Assert.Throws<ArgumentException>(() => list.Add(1));
 
+            var empty = new TrackingList<int>();
+            empty.Add(1);
+            Assert.Equal(new[] { 1 }, empty);
+
             var readOnly = new TrackingList<int>(new[] { 1 }, false);
             Assert.Throws<NotSupportedException>(() => readOnly.Add(2));
             Assert.Throws<NotSupportedException>(() => readOnly.Remove(1));

@@ -26,8 +26,8 @@ namespace Norvivia.Common
         private readonly SqlCommand _internalCmdStart;
         private readonly SqlCommand _internalCmdEnd;
         /// <summary>
-        /// User-added commands. BuildCommand also inserts the start, user and end commands into
-        /// this list and never removes them.
+        /// User-added commands. BuildCommand queues the start, user and end commands around them on
+        /// a copy, so the list keeps only these.
         /// </summary>
         private readonly List<SqlCommand> _commands;
         private DbDataReader _reader;
@@ -153,39 +153,48 @@ namespace Norvivia.Common
         /// </summary>
         private void BuildCommand()
         {
+            // Each build starts from an empty text batch and a new column map, so the helper can be
+            // executed again.
+            _spExecCommand.Parameters.Clear();
+            _spExecCommand.CommandType = CommandType.Text;
+            _fieldNames = null;
+            var commands = new List<SqlCommand>(_commands);
             if (_withStartEndCommand)
             {
-                _commands.Insert(0, _internalCmdStart);
+                commands.Insert(0, _internalCmdStart);
 
                 if (!string.IsNullOrEmpty(_userCmd.CommandText))
-                    _commands.Insert(1, _userCmd);
+                    commands.Insert(1, _userCmd);
 
-                _commands.Add(_internalCmdEnd);
+                commands.Add(_internalCmdEnd);
             }
             else if (!string.IsNullOrEmpty(_userCmd.CommandText))
-                _commands.Insert(0, _userCmd);
+                commands.Insert(0, _userCmd);
 
             var cmd = new StringBuilder();
             // Every batch reads uncommitted data, meaning dirty reads are possible.
             cmd.Append("SET TRANSACTION ISOLATION LEVEL READ UNCOMMITTED; ");
             var j = 1;
-            foreach (var item in _commands)
+            foreach (var item in commands)
             {
-                // Checks the user command's type, not each item's, so "exec " is added to all
-                // items or to none.
-                if (CommandType == CommandType.StoredProcedure) cmd.Append("exec ");
+                // With a stored procedure user command "exec " is added to all items; with a text
+                // one only to the stored procedure items, such as the start and end commands.
+                var isProc = CommandType == CommandType.StoredProcedure || item.CommandType == CommandType.StoredProcedure;
+                if (isProc) cmd.Append("exec ");
 
                 cmd.Append(item.CommandText);
-                // Parameters are renamed p1, p2 and so on across the whole batch, which keeps
-                // equal names in different commands from colliding. For example, "exec
-                // sys_iSetPersonID @LogonUser = @p1; exec X @a = @p2, @b = @p3;".
+                // Procedure parameters are renamed p1, p2 and so on across the whole batch, which
+                // keeps equal names in different commands from colliding. For example, "exec
+                // sys_iSetPersonID @LogonUser = @p1; exec X @a = @p2, @b = @p3;". A text item keeps
+                // the names its text uses.
                 var i = 0;
                 foreach (SqlParameter par in item.Parameters)
                 {
-                    var newpar = new SqlParameter("p" + j, par.Value);
+                    var newpar = new SqlParameter(isProc ? "p" + j : par.ParameterName, par.Value);
                     _spExecCommand.Parameters.Add(newpar);
                     j++;
 
+                    if (!isProc) continue;
                     if (i == 0)
                     {
                         cmd.Append(" @");
@@ -210,29 +219,21 @@ namespace Norvivia.Common
 
         /// <summary>
         /// Runs a single stored procedure directly, not as a text batch, so its return value can be
-        /// read back.
+        /// read back. The start and end commands run on their own around it, in
+        /// ExecuteWithReturnValue.
         /// </summary>
         private void BuildCommandWithReturnValue()
         {
-            if (_withStartEndCommand)
-            {
-                _commands.Insert(0, _internalCmdStart);
+            var commands = new List<SqlCommand>(_commands);
+            if (!string.IsNullOrEmpty(_userCmd.CommandText))
+                commands.Insert(0, _userCmd);
 
-                if (!string.IsNullOrEmpty(_userCmd.CommandText))
-                    _commands.Insert(1, _userCmd);
-
-                _commands.Add(_internalCmdEnd);
-            }
-            else if (!string.IsNullOrEmpty(_userCmd.CommandText))
-                _commands.Insert(0, _userCmd);
-
-            // Exactly one command must be queued. With start and end commands enabled, the list
-            // holds at least two, so this method throws.
-            if (_commands.Count != 1) throw new Exception("No Command initialized!");
+            // Exactly one command must be queued.
+            if (commands.Count != 1) throw new Exception("No Command initialized!");
 
             var cmd = new StringBuilder();
             cmd.Append("SET TRANSACTION ISOLATION LEVEL READ UNCOMMITTED; ");
-            foreach (var item in _commands)
+            foreach (var item in commands)
             {
                 _spExecCommand.CommandText = item.CommandText;
                 _spExecCommand.CommandType = CommandType.StoredProcedure;
@@ -322,7 +323,7 @@ namespace Norvivia.Common
                         // being thrown.
                         if (sqlex.Number == 50000)
                         {
-                            var ex = new SqlHelperException(sqlex.Message, sqle);
+                            var ex = new SqlHelperException(sqlex.Message, sqlex);
                             DbExceptionOccured?.Invoke(ex, new EventArgs());
                             throw ex;
                         }
@@ -394,11 +395,12 @@ namespace Norvivia.Common
             if (ExecuteReader())
             {
                 if (Read())
-                    return FillObject(tofill);
+                {
+                    tofill = FillObject(tofill);
 
-                // This check runs only when the first Read returned false, so it is never reached
-                // after a row is filled.
-                if (Read()) throw new SqlHelperException("More then one row was returned, when only one was expected");
+                    if (Read()) throw new SqlHelperException("More then one row was returned, when only one was expected");
+                    return tofill;
+                }
             }
 
             return null;
@@ -430,9 +432,12 @@ namespace Norvivia.Common
             if (ExecuteReader())
             {
                 if (Read())
-                    return FillObject(tofill);
+                {
+                    tofill = FillObject(tofill);
 
-                if (Read()) throw new SqlHelperException("More then one row was returned, when only one was expected");
+                    if (Read()) throw new SqlHelperException("More then one row was returned, when only one was expected");
+                    return tofill;
+                }
             }
 
             return null;
@@ -494,11 +499,11 @@ namespace Norvivia.Common
                     if (value != DBNull.Value)
                         switch (value)
                         {
-                            // MONEY columns arrive as decimal. They go through double and are then
-                            // converted to the property's type.
+                            // MONEY columns arrive as decimal. They are converted to the property's
+                            // type, or to its underlying type when it is nullable.
                             case decimal d:
                                 // SQL in MONEY datatype returns decimal
-                                prop.SetValue(tofill, Convert.ChangeType(decimal.ToDouble(d), prop.PropertyType));
+                                prop.SetValue(tofill, Convert.ChangeType(d, Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType));
                                 break;
                             default:
                                 prop.SetValue(tofill, value);
@@ -550,7 +555,7 @@ namespace Norvivia.Common
         void BuildColumnsNamesDictionary()
         {
             // The column map is built on first use for the current result set; MoveToNextResult
-            // drops it so the next set gets its own.
+            // and each new execution drop it so the next set gets its own.
             _fieldNames = new Dictionary<string, int>(_reader.FieldCount);
             for (var i = 0; i < _reader.FieldCount; i++)
                 _fieldNames.Add(_reader.GetName(i), i);
@@ -749,7 +754,7 @@ namespace Norvivia.Common
 
                         if (sqlex.Number == 50000)
                         {
-                            var ex = new SqlHelperException(sqlex.Message, sqle);
+                            var ex = new SqlHelperException(sqlex.Message, sqlex);
                             DbExceptionOccured?.Invoke(ex, new EventArgs());
                             throw ex;
                         }
@@ -793,6 +798,8 @@ namespace Norvivia.Common
 
             BuildCommandWithReturnValue();
             OpenConnection();
+            if (_withStartEndCommand)
+                _internalCmdStart.ExecuteNonQuery();
             try
             {
                 _spExecCommand.ExecuteNonQuery();
@@ -813,7 +820,7 @@ namespace Norvivia.Common
 
                         if (sqlex.Number == 50000)
                         {
-                            var ex = new SqlHelperException(sqlex.Message, sqle);
+                            var ex = new SqlHelperException(sqlex.Message, sqlex);
                             DbExceptionOccured?.Invoke(ex, new EventArgs());
                             throw ex;
                         }
@@ -835,6 +842,9 @@ namespace Norvivia.Common
                 }
 
             }
+
+            if (_withStartEndCommand)
+                _internalCmdEnd.ExecuteNonQuery();
 
             // Read after execution, once the procedure's return value has been set on the
             // parameter.

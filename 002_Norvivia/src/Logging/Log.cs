@@ -93,9 +93,9 @@ namespace Norvivia.Logging
         /// <param name="callsite">Message calling site</param>
         public static void TraceMethod(this Logger l, string message, [CallerMemberName] string callsite = null)
         {
-            // The callsite is joined to the message with no separator, so "Load" and "started"
-            // become "Loadstarted". A null callsite becomes "N/A".
-            var full = $"{callsite ?? "N/A"}{message}";
+            // The callsite is joined to the message by ": ", so "Load" and "started" become
+            // "Load: started". A null callsite becomes "N/A".
+            var full = $"{callsite ?? "N/A"}: {message}";
             l.Trace(full);
         }
 

@@ -11,7 +11,7 @@ namespace Norvivia.Common.Sql
     public class TrackingList<T> : ICollection<T>, INotifyCollectionChanged
     {
         private readonly System.Func<IEnumerable<T>> _itemsLoader;
-        public TrackingList() : this((IEnumerable<T>)null, false)
+        public TrackingList() : this((IEnumerable<T>)null, true)
         {
         }
         private readonly List<T> _items = new List<T>();
