@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
-using System.Reflection;
 using System.Security.Principal;
 using System.Text;
 using System.Threading;
@@ -231,8 +230,6 @@ namespace Norvivia.Common
             // Exactly one command must be queued.
             if (commands.Count != 1) throw new Exception("No Command initialized!");
 
-            var cmd = new StringBuilder();
-            cmd.Append("SET TRANSACTION ISOLATION LEVEL READ UNCOMMITTED; ");
             foreach (var item in commands)
             {
                 _spExecCommand.CommandText = item.CommandText;
@@ -468,7 +465,7 @@ namespace Norvivia.Common
 
             for (var i = 0; i < properties.Length; i++)
             {
-                var prop = (PropertyInfo)properties.GetValue(i);
+                var prop = properties[i];
                 var readinside = (DbReadInsideAttribute[])prop.GetCustomAttributes(typeof(DbReadInsideAttribute), true);
                 var fldattr = (DbFieldAttribute[])prop.GetCustomAttributes(typeof(DbFieldAttribute), true);
 
@@ -609,7 +606,7 @@ namespace Norvivia.Common
 
             for (var i = 0; i < properties.Length; i++)
             {
-                var prop = (PropertyInfo)properties.GetValue(i);
+                var prop = properties[i];
                 var readinside = (DbReadInsideAttribute[])prop.GetCustomAttributes(typeof(DbReadInsideAttribute), true);
                 var fldattr = (DbFieldAttribute[])prop.GetCustomAttributes(typeof(DbFieldAttribute), true);
 

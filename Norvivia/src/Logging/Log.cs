@@ -95,8 +95,7 @@ namespace Norvivia.Logging
         {
             // The callsite is joined to the message by ": ", so "Load" and "started" become
             // "Load: started". A null callsite becomes "N/A".
-            var full = $"{callsite ?? "N/A"}: {message}";
-            l.Trace(full);
+            l.Trace($"{callsite ?? "N/A"}: {message}");
         }
 
         /// <summary>

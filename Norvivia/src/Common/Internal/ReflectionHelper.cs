@@ -52,9 +52,7 @@ namespace Norvivia.Common.Internal
                 return
                     (from d in
                          possibleDirs.Distinct()
-                     from i in d.GetFiles(assemblyNamePattern)
-                     select i
-                        into dll
+                     from dll in d.GetFiles(assemblyNamePattern)
                      let inUseAssembly = LoadAssembly(dll)
                      where inUseAssembly != null
                      from type in inUseAssembly.GetTypes()
@@ -85,8 +83,7 @@ namespace Norvivia.Common.Internal
             try
             {
                 // Files that fail to load are skipped rather than ending the search.
-                var tmp = Assembly.LoadFile(dll.FullName);
-                return tmp;
+                return Assembly.LoadFile(dll.FullName);
             }
             catch (Exception)
             {
